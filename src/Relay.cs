@@ -124,4 +124,13 @@ namespace UzakDestek {
         }
         public void Dispose(){if(listener!=null){listener.Stop();listener.Close();}}
     }
+    internal sealed class Database{public List<License> licenses=new List<License>();public List<Account> accounts=new List<Account>();}
+    internal sealed class License{public string customer,plan,expiresUtc;public int seats;}
+    internal sealed class Account{public string customer,user,salt,hash;public bool admin,guest;}
+    internal sealed class Access{public Account account;public DateTime expires;}
+    internal sealed class Device{public string id,name,token,code;public Account owner;public DateTime seen;}
+    /// <summary>
+    /// A new session is pending, and its deadline stays open until agent/approve sets it.
+    /// </summary>
+    internal sealed class Session{public string id,device,viewer,state="pending",image;public DateTime seen,created,deadline=DateTime.MaxValue;public int frameVersion;public readonly Queue<InputEvent> events=new Queue<InputEvent>();}
 }
