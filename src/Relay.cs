@@ -97,23 +97,23 @@ namespace UzakDestek {
                 Session s=sessions.Values.FirstOrDefault(x=>x.device==dev.id);
                 // Polling drains the queue, so each input event reaches the agent once.
                 if(path=="agent/poll"){if(s==null)return new Reply{state="idle"};InputEvent[] events=s.events.ToArray();s.events.Clear();return new Reply{id=s.id,state=s.state,requester=tokens[s.viewer].account.user,events=events};}
-                if(s==null||s.id!=Json.S(d,"id"))throw new Exception("Bağlantı sona erdi.");
+                if(s==null||s.id!=Json.S(d,"session"))throw new Exception("Bağlantı sona erdi.");
                 // A licensed viewer may stay until the licence expires. Anyone else gets 60
                 // seconds from approval.
                 if(path=="agent/approve"){if(s.state!="pending")throw new Exception("İstek artık beklemiyor.");Account customer=tokens[s.viewer].account;s.deadline=Licensed(customer)?Expiry(LicenseOf(customer)):Now.AddSeconds(60);s.state="active";return new Reply();}
                 if(path=="agent/reject"){sessions.Remove(s.id);return new Reply();}
                 // The version moves only when the image actually changes, so viewers can skip
                 // identical frames.
-                if(path=="agent/frame"){if(s.state!="active")throw new Exception("Yerel kullanıcı onayı gerekli.");string image=Json.S(d,"image");if(image.Length>5000000)throw new Exception("Görüntü çok büyük.");if(s.image!=image){s.image=image;s.frameVersion++;}return new Reply{frameVersion=s.frameVersion};}
+                if(path=="agent/frame"){if(s.state!="active")throw new Exception("Yerel kullanıcı onayı gerekli.");string image=Json.S(d,"img");if(image.Length>5000000)throw new Exception("Görüntü çok büyük.");if(s.image!=image){s.image=image;s.frameVersion++;}return new Reply{frameVersion=s.frameVersion};}
             }
             // Only the requesting viewer may use a session. Each call keeps it alive for another
             // 30 seconds.
-            if(path.StartsWith("sessions/")){Session s;if(!sessions.TryGetValue(Json.S(d,"id"),out s)||s.viewer!=token)throw new Exception("Bağlantı sona erdi veya erişim yok.");s.seen=Now;
+            if(path.StartsWith("sessions/")){Session s;if(!sessions.TryGetValue(Json.S(d,"session"),out s)||s.viewer!=token)throw new Exception("Bağlantı sona erdi veya erişim yok.");s.seen=Now;
                 if(path=="sessions/close"){sessions.Remove(s.id);return new Reply();}
-                // The image is left out when the client's "after" already equals the current
+                // The image is left out when the client's "since" already equals the current
                 // version. Remaining time is rounded up to whole seconds and clamped to int range.
                 // It is 0 while pending.
-                if(path=="sessions/frame")return new Reply{state=s.state,frameVersion=s.frameVersion,inputBatch=true,image=s.frameVersion==Json.N(d,"after")?null:s.image,remainingSeconds=s.state=="active"?(int)Math.Min(int.MaxValue,Math.Ceiling((s.deadline-Now).TotalSeconds)):0};
+                if(path=="sessions/frame")return new Reply{state=s.state,frameVersion=s.frameVersion,inputBatch=true,image=s.frameVersion==Json.N(d,"since")?null:s.image,remainingSeconds=s.state=="active"?(int)Math.Min(int.MaxValue,Math.Ceiling((s.deadline-Now).TotalSeconds)):0};
                 // The whole batch is checked before anything is queued, so a rejected batch leaves
                 // the queue untouched. The queue is capped at 100 events, and one batch holds 1 to
                 // 16 events.
