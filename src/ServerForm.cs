@@ -30,7 +30,7 @@ namespace UzakDestek
             TextBox customer = Style.Box(this, 25, 182, 510, false);
             Style.Label(this, "Müşteri yöneticisinin kullanıcı adı", 25, 222, 400);
             TextBox user = Style.Box(this, 25, 251, 510, false);
-            Style.Label(this, "Yönetici parolası (en az 12 karakter)", 25, 291, 400);
+            Style.Label(this, "Yönetici parolası (en az 12 karakter)", 25, 291, 370);
             TextBox password = Style.Box(this, 25, 320, 355, true);
             NumericUpDown seats = new NumericUpDown { Left = 400, Top = 320, Width = 135, Minimum = 1,
                 Maximum = 10000, Value = 5 };

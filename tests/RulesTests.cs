@@ -21,21 +21,20 @@ namespace UzakDestek.Tests
         }
 
         [Fact]
-        public void LargestFrameCrossesTheRelayAndALargerOneIsRefused()
+        public async Task LargestFrameCrossesTheRelayAndALargerOneIsRefused()
         {
             string url;
             using (Ui.Relay(out url))
-                Task.Run(async delegate
-                {
-                    Api sharer = await Ui.SignIn(url), viewer = await Ui.SignIn(url);
-                    string device = (await sharer.Call<Reply>("devices/register", new { name = "PC" })).id;
-                    string session = (await viewer.Call<Reply>("sessions/request", new { device })).id;
-                    await sharer.Call<Reply>("agent/approve", new { device, session });
-                    string largest = new string('A', 5000000);
-                    await sharer.Call<Reply>("agent/frame", new { device, session, img = largest });
-                    Assert.Equal(largest, (await viewer.Call<Reply>("sessions/frame", new { session })).image);
-                    Assert.Equal("Görüntü çok büyük.", await Ui.Failure(() => sharer.Call<Reply>("agent/frame", new { device, session, img = largest + "A" })));
-                }).GetAwaiter().GetResult();
+            {
+                Api sharer = await Ui.SignIn(url), viewer = await Ui.SignIn(url);
+                string device = (await sharer.Call<Reply>("devices/register", new { name = "PC" })).id;
+                string session = (await viewer.Call<Reply>("sessions/request", new { device })).id;
+                await sharer.Call<Reply>("agent/approve", new { device, session });
+                string largest = new string('A', 5000000);
+                await sharer.Call<Reply>("agent/frame", new { device, session, img = largest });
+                Assert.Equal(largest, (await viewer.Call<Reply>("sessions/frame", new { session })).image);
+                Assert.Equal("Görüntü çok büyük.", await Ui.Failure(() => sharer.Call<Reply>("agent/frame", new { device, session, img = largest + "A" })));
+            }
         }
     }
 }
