@@ -64,11 +64,12 @@ namespace UzakDestek {
         static void Write(HttpListenerContext c,object o){byte[] b=Encoding.UTF8.GetBytes(Json.Encode(o));c.Response.ContentType="application/json; charset=utf-8";c.Response.Headers["Cache-Control"]="no-store";c.Response.ContentLength64=b.Length;c.Response.OutputStream.Write(b,0,b.Length);}
         /// <summary>
         /// Order matters: expired tokens go first, then devices whose token is gone or silent for
-        /// 30 seconds, then sessions that depend on either. That lets one pass cascade. Failure
-        /// entries older than 5 minutes are dropped, which makes every rate limit a sliding
-        /// 5-minute window.
+        /// 30 seconds, then sessions that depend on either. That lets one pass cascade. A device
+        /// with a pending request is not silent: its agent waits on the local user's prompt, who
+        /// may take the request's whole minute. Failure entries older than 5 minutes are dropped,
+        /// which makes every rate limit a sliding 5-minute window.
         /// </summary>
-        void Cleanup(){DateTime now=Now;foreach(string t in tokens.Where(x=>x.Value.expires<now).Select(x=>x.Key).ToArray())tokens.Remove(t);foreach(string d in devices.Where(x=>now-x.Value.seen>TimeSpan.FromSeconds(30)||!tokens.ContainsKey(x.Value.token)).Select(x=>x.Key).ToArray())devices.Remove(d);foreach(string id in sessions.Where(x=>!(devices.ContainsKey(x.Value.device)&&tokens.ContainsKey(x.Value.viewer)&&now<x.Value.deadline&&now-x.Value.seen<=TimeSpan.FromSeconds(30))||(x.Value.state=="pending"&&now-x.Value.created>TimeSpan.FromMinutes(1))).Select(x=>x.Key).ToArray())sessions.Remove(id);foreach(string key in failures.Keys.ToArray()){failures[key].RemoveAll(t=>now-t>TimeSpan.FromMinutes(5));if(failures[key].Count==0)failures.Remove(key);}}
+        void Cleanup(){DateTime now=Now;foreach(string t in tokens.Where(x=>x.Value.expires<now).Select(x=>x.Key).ToArray())tokens.Remove(t);foreach(string d in devices.Where(x=>now-x.Value.seen>TimeSpan.FromSeconds(30)&&!sessions.Values.Any(s=>s.device==x.Key&&s.state=="pending")||!tokens.ContainsKey(x.Value.token)).Select(x=>x.Key).ToArray())devices.Remove(d);foreach(string id in sessions.Where(x=>!(devices.ContainsKey(x.Value.device)&&tokens.ContainsKey(x.Value.viewer)&&now<x.Value.deadline&&now-x.Value.seen<=TimeSpan.FromSeconds(30))||(x.Value.state=="pending"&&now-x.Value.created>TimeSpan.FromMinutes(1))).Select(x=>x.Key).ToArray())sessions.Remove(id);foreach(string key in failures.Keys.ToArray()){failures[key].RemoveAll(t=>now-t>TimeSpan.FromMinutes(5));if(failures[key].Count==0)failures.Remove(key);}}
         /// <summary>
         /// Guests are capped at 30 tokens per remote address per 5 minutes, and every guest call
         /// counts. Logins count only failed attempts, 10 per address per 5 minutes. Each guest gets
