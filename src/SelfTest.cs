@@ -111,7 +111,7 @@ namespace UzakDestek
                     Reply frame = Call(r, "sessions/frame", alphaAdmin, new { session });
                     Check(frame.image == "test-image", "Approved screen relay", log);
                     Denied(() => Call(r, "sessions/frame", betaAdmin, new { session }), "Foreign token cannot read screen", log);
-                    // Coordinates far outside any screen are still accepted here; the check is
+                    // A click at the screen's centre (5000 on the 0-10000 scale); the check is
                     // only that one event gets queued.
                     Call(r, "sessions/input", alphaAdmin, new { session, kind = "click", x = 5000, y = 5000 });
                     Reply polled = Call(r, "agent/poll", staff, new { device = deviceA });
