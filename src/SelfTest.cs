@@ -20,7 +20,7 @@ namespace UzakDestek
         /// Calls the relay in-process, bypassing HTTP; a null value becomes an empty object so
         /// endpoints always receive a dictionary.
         /// </summary>
-        private static Reply Call(Relay r, string path, string token = "", object value = null)
+        internal static Reply Call(Relay r, string path, string token = "", object value = null)
         {
             return (Reply)r.Execute(path, token, Data(value ?? new { }), "local-test");
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
@@ -27,23 +26,22 @@ namespace UzakDestek.Tests
             DateTime now = DateTime.UtcNow;
             using (Relay relay = new Relay(Path.GetTempFileName() + ".json", () => now))
             {
-                Func<string, string, object, Reply> call = (path, token, value) => (Reply)relay.Execute(path, token, Json.Decode<Dictionary<string, object>>(Json.Encode(value)));
-                string sharer = call("guest", "", new { }).token, viewer = call("guest", "", new { }).token;
-                Reply device = call("devices/register", sharer, new { name = "PC" });
-                string session = call("sessions/request", viewer, new { code = device.code }).id;
+                string sharer = SelfTest.Call(relay, "guest").token, viewer = SelfTest.Call(relay, "guest").token;
+                Reply device = SelfTest.Call(relay, "devices/register", sharer, new { name = "PC" });
+                string session = SelfTest.Call(relay, "sessions/request", viewer, new { code = device.code }).id;
                 // The sharer's prompt is modal, so it sends nothing until it is answered; the viewer keeps polling.
-                now = now.AddSeconds(25); call("sessions/frame", viewer, new { session });
-                now = now.AddSeconds(25); call("sessions/frame", viewer, new { session });
-                now = now.AddSeconds(9); call("agent/approve", sharer, new { device = device.id, session });
-                Assert.Equal("active", call("sessions/frame", viewer, new { session }).state);
+                now = now.AddSeconds(25); SelfTest.Call(relay, "sessions/frame", viewer, new { session });
+                now = now.AddSeconds(25); SelfTest.Call(relay, "sessions/frame", viewer, new { session });
+                now = now.AddSeconds(9); SelfTest.Call(relay, "agent/approve", sharer, new { device = device.id, session });
+                Assert.Equal("active", SelfTest.Call(relay, "sessions/frame", viewer, new { session }).state);
 
                 // An unanswered request ends after its minute, and with it the silent sharer's device.
-                call("sessions/close", viewer, new { session });
-                session = call("sessions/request", viewer, new { code = device.code }).id;
-                now = now.AddSeconds(30); call("sessions/frame", viewer, new { session });
+                SelfTest.Call(relay, "sessions/close", viewer, new { session });
+                session = SelfTest.Call(relay, "sessions/request", viewer, new { code = device.code }).id;
+                now = now.AddSeconds(30); SelfTest.Call(relay, "sessions/frame", viewer, new { session });
                 now = now.AddSeconds(31);
-                Assert.Equal("Bağlantı sona erdi veya erişim yok.", Assert.Throws<Exception>(() => call("sessions/frame", viewer, new { session })).Message);
-                Assert.Empty(call("devices", sharer, new { }).devices);
+                Assert.Equal("Bağlantı sona erdi veya erişim yok.", Assert.Throws<Exception>(() => SelfTest.Call(relay, "sessions/frame", viewer, new { session })).Message);
+                Assert.Empty(SelfTest.Call(relay, "devices", sharer).devices);
             }
         }
 
