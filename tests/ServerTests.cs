@@ -89,8 +89,7 @@ namespace UzakDestek.Tests
                 Assert.StartsWith("acme · 12m · 2 hesap · " + DateTime.UtcNow.AddYears(1).ToString("dd.MM.yyyy"), Licenses(server).Single());
                 Assert.Equal("Demo yalnız yeni müşteri oluşturulurken verilir.", await Renew(server, "acme", 2, "3 günlük demo"));
                 Assert.Equal("Müşteri bulunamadı.", await Renew(server, "nobody", 2, "1 ay"));
-                Api api = new Api(url);
-                api.Token = (await api.Call<Reply>("login", new { customer = "acme", user = "admin", password = Ui.Password })).token;
+                Api api = await Ui.SignIn(url);
                 await api.Call<Reply>("users/add", new { user = "staff", password = Ui.Password });
                 Assert.Equal("Sınır mevcut hesap sayısından az veya 10000'den fazla olamaz.", await Renew(server, "acme", 1, "1 ay"));
                 Assert.StartsWith("acme · 12m · 2 hesap", Licenses(server).Single());
